@@ -39,3 +39,9 @@ public record SubmitAnswerRequest(int QuestionId, int? OptionId, string? Texto, 
 public record CancelAttemptRequest(string Motivo);
 
 public record ResultSkill(string SkillCode, string NivelConfirmadoCode, string Estado, decimal? Puntaje);
+
+public record AttemptResult(
+    string? NivelGlobalCode,
+    decimal? PuntajeGlobal,
+    IReadOnlyList<ResultSkill> Habilidades,
+    IReadOnlyList<string> PendientesEvaluacionHumana);
