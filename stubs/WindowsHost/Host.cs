@@ -4,6 +4,7 @@
 // passes typed commands on as typing, taps, alert answers, focus changes and links. It holds no app
 // logic: everything it prints comes from the app's pages and view models.
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Reflection;
 using System.Text;
 using ELRANO.Client;
@@ -262,9 +263,22 @@ public sealed class Host
         private readonly Thread _thread;
         private long _lastRun;
         private bool _running;
+        private int _requests;
 
         public Loop()
         {
+            // HTTP requests under way count as work: the app is not settled while it waits for the server.
+            ActivitySource.AddActivityListener(new ActivityListener
+            {
+                ShouldListenTo = source => source.Name == "System.Net.Http",
+                Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
+                ActivityStarted = _ => Interlocked.Increment(ref _requests),
+                ActivityStopped = _ =>
+                {
+                    Interlocked.Exchange(ref _lastRun, Environment.TickCount64);
+                    Interlocked.Decrement(ref _requests);
+                }
+            });
             _thread = new Thread(Run) { IsBackground = true, Name = "UI" };
             _thread.Start();
         }
@@ -277,12 +291,13 @@ public sealed class Host
                 _running = true;
                 try { action(); }
                 catch (Exception ex) { Console.WriteLine($"! {ex.GetType().Name}: {ex.Message}"); }
-                _lastRun = Environment.TickCount64;
+                Interlocked.Exchange(ref _lastRun, Environment.TickCount64);
                 _running = false;
             }
         }
 
-        public bool Idle => !_running && _queue.Count == 0 && Environment.TickCount64 - Interlocked.Read(ref _lastRun) > 500;
+        public bool Idle => !_running && _queue.Count == 0 && Volatile.Read(ref _requests) == 0
+            && Environment.TickCount64 - Interlocked.Read(ref _lastRun) > 500;
 
         public void Invoke(Action action)
         {
