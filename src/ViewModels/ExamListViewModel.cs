@@ -38,35 +38,27 @@ public class ExamListViewModel : ObservableObject
 
     public ICommand StartCommand { get; }
 
-    public async Task LoadAsync()
+    public Task LoadAsync() => RunAsync(async () =>
     {
-        Message = null;
-        IsBusy = true;
-        try
-        {
-            var exams = await _exams.GetAvailableAsync();
-            Exams.Clear();
-            foreach (var e in exams) Exams.Add(e);
-        }
-        catch (ApiException ex)
-        {
-            Message = ex.Message;
-        }
-        finally
-        {
-            IsBusy = false;
-        }
-    }
+        var exams = await _exams.GetAvailableAsync();
+        Exams.Clear();
+        foreach (var e in exams) Exams.Add(e);
+    });
 
-    private async Task StartAsync(AvailableExam? exam)
+    private Task StartAsync(AvailableExam? exam) => exam is null || IsBusy ? Task.CompletedTask : RunAsync(async () =>
     {
-        if (exam is null || IsBusy) return;
+        var status = await _exams.StartAsync(exam.ExamId);
+        await Shell.Current.GoToAsync($"exam?attemptId={status.AttemptId}");
+    });
+
+    /// <summary>Corre una llamada al servidor con IsBusy; su error se muestra en la página.</summary>
+    private async Task RunAsync(Func<Task> work)
+    {
         Message = null;
         IsBusy = true;
         try
         {
-            var status = await _exams.StartAsync(exam.ExamId);
-            await Shell.Current.GoToAsync($"exam?attemptId={status.AttemptId}");
+            await work();
         }
         catch (ApiException ex)
         {
