@@ -28,6 +28,7 @@ public sealed class Host
     private Window _window = null!;
     private AlertArguments? _alert;
     private TaskCompletionSource<bool>? _alertAnswer;
+    private TimeSpan _pendingWait;
 
     /// <summary>Starts the app as the Windows host does: UI thread, app, window, handlers, activation.</summary>
     public static Host Start()
@@ -102,12 +103,10 @@ public sealed class Host
 
     private string? Wait(double seconds)
     {
-        // The UI thread must stay free while the time passes, so the wait itself runs outside it.
+        // The UI thread must stay free while the time passes, so Settle does the waiting.
         _pendingWait = TimeSpan.FromSeconds(seconds);
         return null;
     }
-
-    private TimeSpan _pendingWait;
 
     private string? Leave()
     {
@@ -118,7 +117,8 @@ public sealed class Host
 
     private string? Go(string route)
     {
-        _ = Shell.Current.GoToAsync(route);
+        Shell.Current.GoToAsync(route).ContinueWith(t => Console.WriteLine($"! {t.Exception!.InnerException!.Message}"),
+            TaskContinuationOptions.OnlyOnFaulted);
         return null;
     }
 
