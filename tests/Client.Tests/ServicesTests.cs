@@ -40,6 +40,29 @@ public class ServicesTests
     }
 
     [Fact]
+    public async Task Concurrent_401s_spend_the_refresh_token_once()
+    {
+        var bothSent = new CountdownEvent(2);
+        var refreshes = 0;
+        var (api, _, _) = Client(r =>
+        {
+            if (IsRefresh(r))
+                return Interlocked.Increment(ref refreshes) == 1
+                    ? Json(HttpStatusCode.OK, NewLogin("new", DateTime.UtcNow.AddHours(1)))
+                    : Json(HttpStatusCode.Unauthorized, """{"message":"Refresh ya usado."}""");
+            if (r.Headers.Authorization!.Parameter == "new") return Json(HttpStatusCode.OK, "[]");
+            bothSent.Signal();
+            bothSent.Wait(TimeSpan.FromSeconds(5));
+            return Json(HttpStatusCode.Unauthorized, """{"message":"Token vencido."}""");
+        });
+        var exams = new ExamService(api);
+
+        await Task.WhenAll(Task.Run(() => exams.GetAvailableAsync()), Task.Run(() => exams.GetAvailableAsync()));
+
+        Assert.Equal(1, refreshes);
+    }
+
+    [Fact]
     public async Task A_refused_refresh_leaves_the_original_401_message()
     {
         var (api, _, handler) = Client(r => IsRefresh(r)
