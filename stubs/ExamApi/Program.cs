@@ -53,19 +53,25 @@ object Status(Attempt a)
         mensaje = $"Pregunta {a.Actual + 1} de {a.Exam.Preguntas.Count}." };
 }
 
-IResult Record(int id, HttpContext ctx, int questionId, Respuesta respuesta)
+/// <summary>Runs a change on one of the user's attempts while it is still in progress.</summary>
+IResult Change(int id, HttpContext ctx, Func<Attempt, IResult> change)
 {
     lock (gate)
     {
         var a = Find(id, ctx);
         if (a is null) return Error(404, "Intento no encontrado.");
         if (a.Estado != "en_progreso") return Error(409, "El intento ya terminó.");
-        if (a.Exam.Preguntas[a.Actual].QuestionId != questionId) return Error(409, "Esa pregunta no es la actual.");
-        a.Respuestas[questionId] = respuesta;
-        if (++a.Actual == a.Exam.Preguntas.Count) a.Estado = "completado";
-        return Results.Ok(Status(a));
+        return change(a);
     }
 }
+
+IResult Record(int id, HttpContext ctx, int questionId, Respuesta respuesta) => Change(id, ctx, a =>
+{
+    if (a.Exam.Preguntas[a.Actual].QuestionId != questionId) return Error(409, "Esa pregunta no es la actual.");
+    a.Respuestas[questionId] = respuesta;
+    if (++a.Actual == a.Exam.Preguntas.Count) a.Estado = "completado";
+    return Results.Ok(Status(a));
+});
 
 // Every attempt route and every media file needs a known, unexpired access token.
 app.Use(async (ctx, next) =>
@@ -146,18 +152,12 @@ app.MapPost("/api/v1/attempts/{id:int}/answers/audio", async (int id, HttpContex
         int.TryParse(form["tiempoRespuestaSeg"], out var seg) ? seg : null));
 });
 
-app.MapPost("/api/v1/attempts/{id:int}/cancel", (int id, CancelBody body, HttpContext ctx) =>
+app.MapPost("/api/v1/attempts/{id:int}/cancel", (int id, CancelBody body, HttpContext ctx) => Change(id, ctx, a =>
 {
-    lock (gate)
-    {
-        var a = Find(id, ctx);
-        if (a is null) return Error(404, "Intento no encontrado.");
-        if (a.Estado != "en_progreso") return Error(409, "El intento ya terminó.");
-        a.Estado = "cancelado";
-        a.Motivo = body.Motivo;
-        return Results.Ok(Status(a));
-    }
-});
+    a.Estado = "cancelado";
+    a.Motivo = body.Motivo;
+    return Results.Ok(Status(a));
+}));
 
 app.MapGet("/api/v1/attempts/{id:int}/result", (int id, HttpContext ctx) =>
 {
