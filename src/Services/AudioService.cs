@@ -33,7 +33,8 @@ public class AudioService
         await File.WriteAllBytesAsync(file, bytes, ct);
 
         // The player takes the file stream opened here; it is released through Dispose in
-        // StopPlayback.
+        // StopPlayback, also here if another play created one during the download.
+        StopPlayback();
         _player = _audio.CreatePlayer(File.OpenRead(file));
         if (onEnded != null) _player.PlaybackEnded += onEnded;
         _player.Play();
