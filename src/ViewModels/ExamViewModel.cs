@@ -819,12 +819,14 @@ public class ExamViewModel : ObservableObject
         // si no confirma, se queda editando.
         if (IsWriting && RangoMin is { } min && ConteoPalabras < min)
         {
+            var pregunta = Current;
             var page = Application.Current?.MainPage;
             bool cont = page is null || await page.DisplayAlert("Texto corto",
                 $"Tu texto tiene {ConteoPalabras} palabra(s) y se esperan al menos {min}. " +
                 "Al continuar no podrás volver a esta pregunta.\n\n¿Enviar de todos modos?",
                 "Enviar", "Seguir escribiendo");
-            if (!cont) return;
+            // Mientras el aviso estaba abierto la cuenta regresiva pudo enviarla y pasar a otra.
+            if (!cont || Current != pregunta) return;
         }
 
         await EnviarAsync();
@@ -837,7 +839,7 @@ public class ExamViewModel : ObservableObject
     /// </summary>
     private async Task EnviarAsync()
     {
-        if (Current == null) return;
+        if (Current == null || IsBusy) return; // la cuenta regresiva no reenvía lo que ya va en camino
         if (IsRecording) return; // termina la grabación primero
         _questionTimer.Stop();
         // Elapsed time is truncated to whole seconds: 59.9 s is sent as 59.

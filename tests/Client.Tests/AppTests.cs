@@ -104,7 +104,7 @@ public sealed class AppTests : IDisposable
     public void Section_welcome_runs_10_s_then_the_countdown_sends_the_answer_by_itself()
     {
         var host = OpenExam(Question(1, "multiple_choice", extra: TwoOptions + ""","tiempoEsperadoSeg":2"""),
-            Question(2, "multiple_choice", extra: TwoOptions));
+            Question(2, "multiple_choice", extra: TwoOptions + ""","tiempoEsperadoSeg":6"""));
 
         Assert.Contains("BIENVENIDA A LA SECCIÓN\nUse of English\nEjercicios de gramática", host.Render());
         var afterWelcome = host.Execute("wait 10");
@@ -112,6 +112,12 @@ public sealed class AppTests : IDisposable
         Assert.Contains("⏱ 00:0", afterWelcome);
         Assert.Contains("Pregunta 2", host.Execute("wait 3"));
         Assert.True(_api.Called($"POST {Attempt}/answers", "\"optionId\":null"));
+
+        // Se acaba el tiempo mientras el envío del estudiante sigue en curso: la pregunta se manda una vez.
+        _api.On($"POST {Attempt}/answers", _ => { Thread.Sleep(8000); return (200, System.Text.Encoding.UTF8.GetBytes(Finished)); });
+        host.Execute("tap 2");
+        Assert.Contains("Tu examen terminó", host.Execute("tap 3"));
+        Assert.Single(_api.Calls, c => c.Contains("\"questionId\":2"));
     }
 
     [Fact]
@@ -151,6 +157,20 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
+    public void A_short_essay_confirmed_after_the_countdown_sent_it_sends_nothing_more()
+    {
+        var host = OpenExam(Question(5, "writing", "writing", ""","rangoPalabrasMin":3,"tiempoEsperadoSeg":6"""),
+            Question(7, "writing", "writing"));
+        host.Execute("wait 10");
+        host.Execute("type 1 Hola");
+        host.Execute("tap 1");
+
+        Assert.Contains("Pregunta 7", host.Execute("wait 6"));
+        host.Execute("yes");
+        Assert.False(_api.Called($"POST {Attempt}/answers", "\"questionId\":7"));
+    }
+
+    [Fact]
     public void Listening_audio_plays_and_uses_up_its_replays()
     {
         _api.On("GET /media/clip.wav", _ => (200, Wav(TimeSpan.FromSeconds(1.5))));
@@ -161,6 +181,18 @@ public sealed class AppTests : IDisposable
         Assert.Contains("(1) ▶ Reproducir audio (1 restante)\n", host.Execute("wait 2"));
         host.Execute("tap 1");
         Assert.Contains("(1) ▶ Reproducir audio (0 restantes)  [desactivado]", host.Execute("wait 2"));
+
+        // Otro audio pedido mientras el primero aún se descarga: sólo suena el último.
+        _api.On("GET /media/slow.wav", _ => { Thread.Sleep(500); return (200, Wav(TimeSpan.FromSeconds(1))); });
+        var audio = Shell.Current.Handler!.MauiContext!.Services.GetRequiredService<AudioService>();
+        var ended = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        Application.Current!.Dispatcher.Dispatch(() =>
+        {
+            _ = audio.PlayFromApiAsync("/media/slow.wav", (_, _) => ended.Enqueue("slow"));
+            _ = audio.PlayFromApiAsync("/media/clip.wav", (_, _) => ended.Enqueue("clip"));
+        });
+        host.Execute("wait 3");
+        Assert.Equal(new[] { "clip" }, ended);
     }
 
     [Fact]
