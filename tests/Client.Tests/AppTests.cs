@@ -159,13 +159,13 @@ public sealed class AppTests : IDisposable
     [Fact]
     public void A_short_essay_confirmed_after_the_countdown_sent_it_sends_nothing_more()
     {
-        var host = OpenExam(Question(5, "writing", "writing", ""","rangoPalabrasMin":3,"tiempoEsperadoSeg":6"""),
+        var host = OpenExam(Question(5, "writing", "writing", ""","rangoPalabrasMin":3,"tiempoEsperadoSeg":20"""),
             Question(7, "writing", "writing"));
         host.Execute("wait 10");
         host.Execute("type 1 Hola");
-        host.Execute("tap 1");
+        Assert.Contains("--- alerta: Texto corto ---", host.Execute("tap 1"));
 
-        Assert.Contains("Pregunta 7", host.Execute("wait 6"));
+        Assert.Contains("Pregunta 7", host.Execute("wait 20"));
         host.Execute("yes");
         Assert.False(_api.Called($"POST {Attempt}/answers", "\"questionId\":7"));
     }
