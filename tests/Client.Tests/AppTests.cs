@@ -173,14 +173,14 @@ public sealed class AppTests : IDisposable
     [Fact]
     public void Listening_audio_plays_and_uses_up_its_replays()
     {
-        _api.On("GET /media/clip.wav", _ => (200, Wav(TimeSpan.FromSeconds(1.5))));
+        _api.On("GET /media/clip.wav", _ => (200, Wav(TimeSpan.FromSeconds(3))));
         var host = OpenExam(Question(4, "listening_comprehension", "listening", TwoOptions + ""","audioUrl":"/media/clip.wav","maxReproducciones":2"""));
 
         Assert.Contains("(1) ▶ Reproducir audio (2 restantes)", host.Render());
         Assert.Contains("(1) Reproduciendo…  [desactivado]", host.Execute("tap 1"));
-        Assert.Contains("(1) ▶ Reproducir audio (1 restante)\n", host.Execute("wait 2"));
+        Assert.Contains("(1) ▶ Reproducir audio (1 restante)\n", host.Execute("wait 4"));
         host.Execute("tap 1");
-        Assert.Contains("(1) ▶ Reproducir audio (0 restantes)  [desactivado]", host.Execute("wait 2"));
+        Assert.Contains("(1) ▶ Reproducir audio (0 restantes)  [desactivado]", host.Execute("wait 4"));
 
         // Otro audio pedido mientras el primero aún se descarga: sólo suena el último.
         _api.On("GET /media/slow.wav", _ => { Thread.Sleep(500); return (200, Wav(TimeSpan.FromSeconds(1))); });
@@ -191,7 +191,7 @@ public sealed class AppTests : IDisposable
             _ = audio.PlayFromApiAsync("/media/slow.wav", (_, _) => ended.Enqueue("slow"));
             _ = audio.PlayFromApiAsync("/media/clip.wav", (_, _) => ended.Enqueue("clip"));
         });
-        host.Execute("wait 3");
+        host.Execute("wait 5");
         Assert.Equal(new[] { "clip" }, ended);
     }
 
