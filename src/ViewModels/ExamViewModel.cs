@@ -869,10 +869,9 @@ public class ExamViewModel : ObservableObject
             else
             {
                 // En los tipos de opción se manda la opción seleccionada.
-                bool ordenada = IsOptionType;
                 var request = new SubmitAnswerRequest(
                     Current.QuestionId,
-                    ordenada ? SelectedOption?.Id : null, // null si no hay selección (cronómetro)
+                    IsOptionType ? SelectedOption?.Id : null, // null si no hay selección (cronómetro)
                     IsTextType ? RespuestaTexto() : null,
                     segundos);
                 status = await _exams.SubmitAnswerAsync(AttemptId, request);
