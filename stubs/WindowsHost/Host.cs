@@ -4,7 +4,7 @@
 // passes typed commands on as typing, taps, alert answers, focus changes and links. It holds no app
 // logic: everything it prints comes from the app's pages and view models.
 using System.Collections.Concurrent;
-using System.Diagnostics;
+using System.Diagnostics.Tracing;
 using System.Reflection;
 using System.Text;
 using ELRANO.Client;
@@ -263,22 +263,11 @@ public sealed class Host
         private readonly Thread _thread;
         private long _lastRun;
         private bool _running;
-        private int _requests;
 
         public Loop()
         {
             // HTTP requests under way count as work: the app is not settled while it waits for the server.
-            ActivitySource.AddActivityListener(new ActivityListener
-            {
-                ShouldListenTo = source => source.Name == "System.Net.Http",
-                Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
-                ActivityStarted = _ => Interlocked.Increment(ref _requests),
-                ActivityStopped = _ =>
-                {
-                    Interlocked.Exchange(ref _lastRun, Environment.TickCount64);
-                    Interlocked.Decrement(ref _requests);
-                }
-            });
+            HttpRequests.Listen();
             _thread = new Thread(Run) { IsBackground = true, Name = "UI" };
             _thread.Start();
         }
@@ -296,8 +285,8 @@ public sealed class Host
             }
         }
 
-        public bool Idle => !_running && _queue.Count == 0 && Volatile.Read(ref _requests) == 0
-            && Environment.TickCount64 - Interlocked.Read(ref _lastRun) > 500;
+        public bool Idle => !_running && _queue.Count == 0 && Volatile.Read(ref HttpRequests.UnderWay) == 0
+            && Environment.TickCount64 - Math.Max(Interlocked.Read(ref _lastRun), Interlocked.Read(ref HttpRequests.LastStop)) > 500;
 
         public void Invoke(Action action)
         {
@@ -322,6 +311,32 @@ public sealed class Host
         }
         public IDispatcherTimer CreateTimer() => new LoopTimer(this);
         public IDispatcher? GetForCurrentThread() => this;
+    }
+
+    /// <summary>
+    /// HttpClient's own events: a request stops once its body has been read. One listener for the
+    /// process, made before the first host starts, so every stop it counts has its start.
+    /// </summary>
+    private sealed class HttpRequests : EventListener
+    {
+        private static HttpRequests? _listener;
+        public static int UnderWay;
+        public static long LastStop;
+
+        public static void Listen() => _listener ??= new HttpRequests();
+
+        protected override void OnEventSourceCreated(EventSource source)
+        {
+            if (source.Name == "System.Net.Http") EnableEvents(source, EventLevel.Informational);
+        }
+
+        protected override void OnEventWritten(EventWrittenEventArgs e)
+        {
+            if (e.EventName == "RequestStart") Interlocked.Increment(ref UnderWay);
+            if (e.EventName != "RequestStop") return;
+            Interlocked.Exchange(ref LastStop, Environment.TickCount64);
+            Interlocked.Decrement(ref UnderWay);
+        }
     }
 
     /// <summary>A timer whose ticks run on the UI thread.</summary>
