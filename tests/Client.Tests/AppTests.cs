@@ -183,13 +183,18 @@ public sealed class AppTests : IDisposable
         Assert.Contains("(1) ▶ Reproducir audio (0 restantes)  [desactivado]", host.Execute("wait 4"));
 
         // Otro audio pedido mientras el primero aún se descarga: sólo suena el último.
-        _api.On("GET /media/slow.wav", _ => { Thread.Sleep(500); return (200, Wav(TimeSpan.FromSeconds(1))); });
+        // El servidor retiene slow.wav hasta que el segundo audio se pidió, así lo sirve primero.
+        using var holding = new ManualResetEventSlim();
+        using var asked = new ManualResetEventSlim();
+        _api.On("GET /media/slow.wav", _ => { holding.Set(); asked.Wait(TimeSpan.FromSeconds(10)); return (200, Wav(TimeSpan.FromSeconds(1))); });
         var audio = Shell.Current.Handler!.MauiContext!.Services.GetRequiredService<AudioService>();
         var ended = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        Application.Current!.Dispatcher.Dispatch(() => _ = audio.PlayFromApiAsync("/media/slow.wav", (_, _) => ended.Enqueue("slow")));
+        holding.Wait(TimeSpan.FromSeconds(10));
         Application.Current!.Dispatcher.Dispatch(() =>
         {
-            _ = audio.PlayFromApiAsync("/media/slow.wav", (_, _) => ended.Enqueue("slow"));
             _ = audio.PlayFromApiAsync("/media/clip.wav", (_, _) => ended.Enqueue("clip"));
+            asked.Set();
         });
         host.Execute("wait 5");
         Assert.Equal(new[] { "clip" }, ended);
